@@ -1,0 +1,19 @@
+/*
+ * Takes two values from the channel and adds back their Divide2 result.
+ */
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Net.Http;
+using System.Windows.Forms;
+
+public partial class RecordProcessor
+{
+private void PublishCombined()
+{
+RecordProcessor.Handle left, right;
+// The value taken first becomes the right operand, so swapping these calls swaps the operands.
+right = channel.GetFirst();
+left = channel.GetFirst();
+channel.Add(RecordProcessor.LongValue.Divide2(left, right));
+}
+}
