@@ -1,3 +1,5 @@
+using System.IO;
+
 /// <summary>
 /// Decodes bits from a range-coded stream using adaptive 11-bit probabilities, and builds multi-bit
 /// symbols from binary trees of those models. Each bit splits the decoder's range by the model's
@@ -103,5 +105,30 @@ internal struct BitTreeDecoder
             symbol |= (bit << bitIndex);
         }
         return symbol;
+    }
+}
+
+
+/// <summary>
+/// The decoder's state that BitModel reads and writes: the current range, the code read so far
+/// and the stream that further bytes are pulled from. A class, so that each bit's changes reach
+/// the next.
+/// </summary>
+internal class RangeDecoder
+{
+    public uint range;
+    public uint code;
+    public Stream inputStream;
+
+    /// <summary>
+    /// Range starts full, and code is made from the stream's first five bytes, each shifted in
+    /// from the right.
+    /// </summary>
+    public RangeDecoder(Stream stream)
+    {
+        inputStream = stream;
+        range = 0xFFFFFFFF;
+        for (int i = 0; i < 5; i++)
+            code = (code << 8) | (byte)inputStream.ReadByte();
     }
 }

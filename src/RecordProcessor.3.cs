@@ -206,6 +206,21 @@ public partial class RecordProcessor
             }
         }
 
+        /// <summary>
+        /// The signature bytes being read.
+        /// </summary>
+        private readonly byte[] Payload;
+
+        /// <summary>
+        /// The shared cursor into Payload, left after every byte consumed.
+        /// </summary>
+        private int Offset;
+
+        public ByteBuffer(byte[] payload)
+        {
+            Payload = payload;
+        }
+
         public byte ReadByte()
         {
             // Returns the byte at the cursor and advances it by one.
