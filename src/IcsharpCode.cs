@@ -108,7 +108,6 @@ internal struct BitTreeDecoder
     }
 }
 
-
 /// <summary>
 /// The decoder's state that BitModel reads and writes: the current range, the code read so far
 /// and the stream that further bytes are pulled from. A class, so that each bit's changes reach
