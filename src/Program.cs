@@ -17,7 +17,7 @@ public partial class RecordProcessor {
 			case "div":
 				processor.channel.Add(new LongValue(long.Parse(args[1], invariant)));
 				processor.channel.Add(new LongValue(long.Parse(args[2], invariant)));
-				processor.PublishCombined();
+				processor.EmitDivide();
 				Console.WriteLine(processor.channel.GetFirst().ReadInt64().ToString(invariant));
 				return 0;
 			case "sig":

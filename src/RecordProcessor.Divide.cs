@@ -1,5 +1,5 @@
 /*
- * Takes two values from the channel and adds back their Divide2 result.
+ * Takes two values from the channel and adds back their quotient.
  */
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
@@ -8,12 +8,12 @@ using System.Windows.Forms;
 
 public partial class RecordProcessor
 {
-private void PublishCombined()
+private void EmitDivide()
 {
 RecordProcessor.Handle left, right;
 // The value taken first becomes the right operand, so swapping these calls swaps the operands.
 right = channel.GetFirst();
 left = channel.GetFirst();
-channel.Add(RecordProcessor.LongValue.Divide2(left, right));
+channel.Add(RecordProcessor.LongValue.Divide(left, right));
 }
 }

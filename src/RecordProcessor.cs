@@ -34,7 +34,7 @@ public partial class RecordProcessor {
 		public override long ReadInt64() { return value; }
 
 		// Signed 64-bit division, truncated toward zero; a zero divisor throws DivideByZeroException.
-		public static LongValue Divide2(Handle left, Handle right) {
+		public static LongValue Divide(Handle left, Handle right) {
 			return new LongValue(left.ReadInt64() / right.ReadInt64());
 		}
 	}
