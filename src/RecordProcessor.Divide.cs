@@ -10,10 +10,10 @@ public partial class RecordProcessor
 {
 private void EmitDivide()
 {
-RecordProcessor.Handle left, right;
+Handle left, right;
 // The value taken first becomes the right operand, so swapping these calls swaps the operands.
 right = channel.GetFirst();
 left = channel.GetFirst();
-channel.Add(RecordProcessor.LongValue.Divide(left, right));
+channel.Add(LongValue.Divide(left, right));
 }
 }
