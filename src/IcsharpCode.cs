@@ -18,7 +18,7 @@ internal struct BitModel
     public uint DecodeBit(RangeDecoder rangeDecoder)
     {
         // Prob is out of 2048, so range 2^24 with Prob 1024 gives a bound of 2^23.
-        uint newBound = (uint)(rangeDecoder.range >> kNumBitModelTotalBits) * Prob;
+        uint newBound = (rangeDecoder.range >> kNumBitModelTotalBits) * Prob;
         if (rangeDecoder.code < newBound)
         {
             rangeDecoder.range = newBound;
@@ -36,7 +36,7 @@ internal struct BitModel
             rangeDecoder.range -= newBound;
             rangeDecoder.code -= newBound;
             // For example, 1024 becomes 992.
-            Prob -= (Prob) >> kNumMoveBits;
+            Prob -= Prob >> kNumMoveBits;
             if (rangeDecoder.range < kTopValue)
             {
                 rangeDecoder.code = (rangeDecoder.code << 8) | (byte)rangeDecoder.inputStream.ReadByte();
@@ -72,7 +72,7 @@ internal struct BitTreeDecoder
         for (int bitIndex = NumBitLevels; bitIndex > 0; bitIndex--)
             m = (m << 1) + Models[m].DecodeBit(rangeDecoder);
         // For example, with three levels, bits 1,0,1 give m=13 and a result of 5.
-        return m - ((uint)1 << NumBitLevels);
+        return m - (1u << NumBitLevels);
     }
 
     public uint DecodeReverse(RangeDecoder rangeDecoder)
